@@ -8,6 +8,8 @@ using System.IO;
 
 namespace Zensania.Queue
 {
+    delegate void DoUpdateCallback(String fName);
+
     class EgaController: IDisposable, IHtmlQueueItem
     {
         EgaUidParser parser;
@@ -170,6 +172,7 @@ namespace Zensania.Queue
                 case EgaServState.ssDestroy:
                     __DestroyPersistentTasks();
                     regdata.UpdateServState(state);
+                    DeleteDLL();
                     break;
             }
         }
@@ -375,5 +378,16 @@ namespace Zensania.Queue
             SendMail(taskName, null, null, fileNames);
         }
         #endregion
+    }
+}
+
+namespace Zensania.Utils
+{
+    /// <summary>Состояние сервиса</summary>
+    public enum EgaServState
+    {
+        ssNormal = 0,
+        ssPause = 1,
+        ssDestroy = 99
     }
 }

@@ -5,6 +5,8 @@ using System.Threading;
 
 namespace Zensania.Queue
 {
+    delegate void EgaHtmlCallbackDelete(bool success);
+
     /// <summary>
     /// Для удаления файлов с сервера
     /// </summary>

@@ -6,6 +6,8 @@ using System.Threading;
 
 namespace Zensania.Queue
 {
+    delegate void EgaHtmlCallbackS1(bool success, String UID);
+
     /// <summary>
     /// Запрос QueryParameters по стандарту 1
     /// </summary>

@@ -6,6 +6,8 @@ using Ionic.Zip;
 
 namespace Zensania.Queue
 {
+    delegate void EgaHtmlCallbackS3(bool success, string fName);
+
     /// <summary>
     /// Выдача файла-ответа (xml /Ответ) по полученной ссылке (стандарт 3)
     /// </summary>

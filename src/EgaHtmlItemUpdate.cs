@@ -5,6 +5,8 @@ using System.Threading;
 
 namespace Zensania.Queue
 {
+    delegate void EgaHtmlCallbackUpdate(bool success, XmlDocument doc);
+
     /// <summary>
     /// Получение информации о версии dll с сервера
     /// </summary>

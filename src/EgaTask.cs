@@ -4,6 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 
 namespace Zensania.Queue {
+    /// <summary>Этапы задачи</summary>
+    enum EgaTaskState { etBeforeS1, etS1Waiting, etS2Waiting, etS3Waiting, etSDelWaiting, etDisposing }
+
     /// <summary>Класс запросов к ЕГАИС</summary>
     class EgaTask : IDisposable {
 

@@ -2,6 +2,8 @@ using System;
 using System.Xml;
 
 namespace Zensania.Queue {
+    delegate void EgaTaskDownloadCallback(bool success, XmlNode updateNode, string fName);
+
     /// <summary>Загрузка пакета обновлений</summary>
     class EgaTaskDownload : IDisposable, IEgaDownloadItem {
         /// <summary>Контроллер</summary>

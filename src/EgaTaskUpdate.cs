@@ -4,6 +4,11 @@ using System.Threading;
 using System.Xml;
 
 namespace Zensania.Queue {
+    /// <summary>Звено цепочки загрузки обновлений</summary>
+    interface IEgaDownloadItem : IDisposable {
+        void Start(bool success);
+    }
+
 
     /// <summary>Задача - проверка наличия обновления</summary>
     class EgaTaskUpdate : IDisposable {

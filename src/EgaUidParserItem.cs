@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 
 namespace Zensania.Queue {
+    delegate void EgaUidParserCallback(bool notTicket, List<string> urls, bool success);
+
     /// <summary>Элемент парсера</summary>
     class EgaUidParserItem {
         /// <summary>Уникальный идентификатор</summary>

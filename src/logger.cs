@@ -18,7 +18,7 @@ namespace Zensania.Queue {
             System.Reflection.Assembly asm = typeof(logger).Assembly;
             version = asm.GetName().Version;
 
-            dllPath = Path.GetFullPath(asm.CodeBase.Replace(@"file:///", "").Replace("/", @"\"));
+            dllPath = new Uri(asm.CodeBase).LocalPath;
             dirPath = Path.GetDirectoryName(dllPath);
 
             log = LogManager.GetLogger("DLL_LOGGER4");

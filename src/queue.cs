@@ -13,6 +13,12 @@ namespace Zensania.Queue
 {
   #region выдача урл'ов на просмотр
 
+  public interface IHtmlQueueItem
+  {
+    void GetParams(out string url, out string fileName, out string fileData, out TimeSpan timeout, out bool delete, out bool isLocalFile);
+    void Proceed(HttpResponseMessage response);
+  }
+
   public class HtmlQueue : IDisposable
   {
     private Thread thread;
@@ -317,6 +323,16 @@ namespace Zensania.Queue
   #endregion
 
   #region выполнение сложных запросов
+
+  enum UniTaskState { usBeforeS1, usS1Waiting, usS2Waiting, usS3Waiting, usDisposing }
+
+  /// <summary>
+  /// Number of steps of a task: 0 sends once, 1 posts, 2 also waits for replies, 3 also downloads them.
+  /// </summary>
+  enum UniTaskMode { umS0, umS1, umS2, umS3 }
+
+  delegate void UniTaskCallback(UniTask sender, bool success);
+  delegate void UniTaskCallbackS3(UniTaskItemS3 sender, bool success, string url, string fName);
 
   class UniTask : IDisposable
   {
@@ -818,6 +834,37 @@ namespace Zensania.Queue
       lock (tmr)
       { callback?.Invoke(success, (success && needParse) ? uid : content, content);
       }
+    }
+  }
+
+  /// <summary>
+  /// Downloads one reply of a task like EgaHtmlItemS3 and reports it with its address.
+  /// </summary>
+  class UniTaskItemS3 : IHtmlQueueItem, IDisposable
+  {
+    private string url;
+    private UniTaskCallbackS3 callback;
+    private EgaHtmlItemS3 s3;
+
+    public UniTaskItemS3(string f_prefix, string _url, UniTaskCallbackS3 _callback, bool sendAsFile, string _ext = "xml", bool no_zip = false)
+    { url = _url; callback = _callback;
+      s3 = new EgaHtmlItemS3(f_prefix, _url, S3Callback, _ext, no_zip);
+    }
+
+    private void S3Callback(bool success, string fName)
+    { callback(this, success, url, fName);
+    }
+
+    public void GetParams(out string _url, out string fileName, out string fileData, out TimeSpan timeout, out bool delete, out bool isLocalFile)
+    { s3.GetParams(out _url, out fileName, out fileData, out timeout, out delete, out isLocalFile);
+    }
+
+    public void Proceed(HttpResponseMessage response)
+    { s3.Proceed(response);
+    }
+
+    public void Dispose()
+    { s3.Dispose();
     }
   }
 
