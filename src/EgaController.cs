@@ -62,6 +62,10 @@ namespace Zensania.Queue
                     item.Dispose();
                 }
                 tasks.Clear();
+                foreach (var item in unitasks)
+                {
+                    item.Dispose();
+                }
                 unitasks.Clear();
                 parser?.Dispose();
                 parser = null;

@@ -145,17 +145,19 @@ namespace Tests
         public DestroyTests(Env _env) { env = _env; }
 
         [Fact]
-        public void ADestroyOrderWithThisStationsWidDeletesTheDll()
+        public void ADestroyOrderWithThisStationsWidDeletesTheDllAndStopEndsAPendingOrder()
         {
             string fsrar = "030000000333", station = Orders.Save(fsrar, EgaServState.ssNormal);
-            Orders.Write(fsrar, "74", "<task id='74'><state wid='" + station + "'>99</state></task>");
+            Orders.Write(fsrar, "74", "<task id='74'><state wid='" + station + "'>99</state></task>",
+                "10", "<task id='10'><request>/opt/in/QueryPartner</request><file name='Q.xml'>" + Orders.Url(fsrar, "74.xml") + "</file><mode step='1'/></task>");
             logger.dllPath = Path.Combine(env.DllDir, "egaisdl4.dll");
             File.Copy(typeof(logger).Assembly.Location, logger.dllPath, true);
             File.Copy(typeof(logger).Assembly.Location, logger.dllPath + ".bak", true);
+            string[] tempBefore = Directory.GetFiles(Path.GetTempPath());
             EgaController ctrl = new EgaController("http://127.0.0.1:18089");
             try
             {
-                Assert.True(Env.Wait(() => env.Mails(fsrar + " Task-Uni-74").Any(), 40));
+                Assert.True(Env.Wait(() => env.Mails(fsrar + " Task-Uni-74").Any() && env.Logged("Unitask-10: Запуск задачи") > 0, 40));
                 Assert.Contains("Прежнее состояние - 0, новое состояние - 99.", env.Mails(fsrar + " Task-Uni-74").Single().Text);
                 Assert.False(File.Exists(logger.dllPath) || File.Exists(logger.dllPath + ".bak"));
                 using (RegData saved = new RegData())
@@ -166,6 +168,10 @@ namespace Tests
                 ctrl.Dispose();
                 env.Setup();
             }
+            // the stop ends the order 10 before its post: its downloaded file is gone, its log stays
+            string log = Directory.GetFiles(Path.GetTempPath()).Except(tempBefore).Single(f => f.EndsWith(".tmp") || f.Contains("-unitask-"));
+            Assert.Contains(fsrar + "-unitask-10-LOG-", log);
+            File.Delete(log);
         }
     }
 }
